@@ -546,7 +546,7 @@ namespace PhotoPresenter
                 var weatherArr = doc.RootElement.GetProperty("weather");
                 var cond = weatherArr[0].GetProperty("description").GetString() ?? "";
 
-                var cityName = doc.RootElement.GetProperty("name").GetString() ?? (_settings.WeatherMode == WeatherQueryMode.CityQuery ? _settings.WeatherCityQuery : "");
+                var cityName = doc.RootElement.GetProperty("name").GetString() ?? (_settings.WeatherMode == WeatherQueryMode.CityName ? _settings.WeatherCityQuery : "");
 
                 string unit = _settings.WeatherUnits == "imperial" ? "°F" : "°C";
 
@@ -682,6 +682,7 @@ namespace PhotoPresenter
                 {
                     incoming.RenderTransform = null;
                     current.RenderTransform = null;
+                    current.Opacity = 0.0;
                 };
 
                 // Animate TranslateTransform.X directly (no TransformAnimation unsupported class).
