@@ -335,7 +335,14 @@ namespace PhotoPresenter
             _settings.OverlayFontFamily = (_fontBox.SelectedItem as System.Windows.Media.FontFamily)?.Source ?? "Segoe UI";
             _settings.OverlayFontSize = Math.Round(_fontSizeSlider.Value);
             var json = JsonSerializer.Serialize(_settings, new JsonSerializerOptions { WriteIndented = true });
-            File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.json"), json);
+            try
+            {
+                File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.json"), json);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Einstellungen konnten nicht gespeichert werden: " + ex.Message);
+            }
         }
 
         private void LoadSettings()

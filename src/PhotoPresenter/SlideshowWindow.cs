@@ -211,6 +211,7 @@ namespace PhotoPresenter
                 var clockTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
                 clockTimer.Tick += (s, e) => UpdateClock();
                 clockTimer.Start();
+                Closed += (s, e) => clockTimer.Stop();
                 UpdateClock();
             }
 
@@ -268,6 +269,7 @@ namespace PhotoPresenter
                 var wTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(_settings.WeatherRefreshMinutes) };
                 wTimer.Tick += async (s, e) => await UpdateWeather();
                 wTimer.Start();
+                Closed += (s, e) => wTimer.Stop();
 
                 // Safety net: if the window repositions/repaints after startup,
                 // re-run the weather update once. Negligible cost (<=1 call) but makes the
@@ -322,6 +324,7 @@ namespace PhotoPresenter
             };
             _timer.Tick += (s, e) => ShowNextPhoto();
             _timer.Start();
+            Closed += (s, e) => _timer.Stop();
 
             // Erste Anzeige
             ShowNextPhoto();
@@ -627,7 +630,7 @@ namespace PhotoPresenter
 
             var files = Directory.EnumerateFiles(
                 _settings.PhotoFolder, "*.*",
-                _settings.Recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly)
+                new EnumerationOptions { RecurseSubdirectories = _settings.Recursive, IgnoreInaccessible = true, AttributesToSkip = 0 })
                 .Where(f => f.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase)
                          || f.EndsWith(".jpeg", StringComparison.OrdinalIgnoreCase)
                          || f.EndsWith(".png", StringComparison.OrdinalIgnoreCase)
@@ -647,10 +650,14 @@ namespace PhotoPresenter
             _index = (_index + 1) % _photos.Count;
 
             var bmp = new BitmapImage();
-            bmp.BeginInit();
-            bmp.UriSource = new Uri(path);
-            bmp.CacheOption = BitmapCacheOption.OnLoad;
-            bmp.EndInit();
+            try
+            {
+                bmp.BeginInit();
+                bmp.UriSource = new Uri(path);
+                bmp.CacheOption = BitmapCacheOption.OnLoad;
+                bmp.EndInit();
+            }
+            catch { return; } // defektes oder gesperrtes Bild überspringen
 
             var target = _showing1 ? _image2 : _image1;
             target.Source = bmp;
