@@ -250,7 +250,7 @@ namespace PhotoPresenter
                     Padding = new Thickness(8),
                     Child = _weatherStack
                 };
-                ((Canvas)Content).Children.Add(_weatherBorder);
+                canvas.Children.Add(_weatherBorder);
 
                 // Hide until content is computed
                 _weatherBorder.Visibility = Visibility.Collapsed;
@@ -556,8 +556,7 @@ namespace PhotoPresenter
                 // Wetter-Icon (OpenWeatherMap)
                 try
                 {
-                    var weatherArr2 = doc.RootElement.GetProperty("weather");
-                    var icon = weatherArr2[0].GetProperty("icon").GetString() ?? "01d";
+                    var icon = weatherArr[0].GetProperty("icon").GetString() ?? "01d";
                     var iconUrl = $"https://openweathermap.org/img/wn/{icon}@2x.png";
 
                     // Load as a stream and freeze so WPF can cache reliably across threads.
@@ -628,7 +627,7 @@ namespace PhotoPresenter
                 return;
             }
 
-            var files = Directory.EnumerateFiles(
+            _photos = Directory.EnumerateFiles(
                 _settings.PhotoFolder, "*.*",
                 new EnumerationOptions { RecurseSubdirectories = _settings.Recursive, IgnoreInaccessible = true, AttributesToSkip = 0 })
                 .Where(f => f.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase)
@@ -637,8 +636,6 @@ namespace PhotoPresenter
                          || f.EndsWith(".bmp", StringComparison.OrdinalIgnoreCase)
                          || f.EndsWith(".gif", StringComparison.OrdinalIgnoreCase))
                 .ToList();
-
-            _photos = files;
             _index = 0;
         }
 
