@@ -164,7 +164,7 @@ namespace PhotoPresenter
             Panel.SetZIndex(_maskLeft, 10000);
             Panel.SetZIndex(_maskRight, 10000);
 
-            void ApplyMasks()
+            void FitImagesToCanvas()
             {
                 // Auto-fit: fill the entire monitor canvas.
                 // Do NOT position via Canvas.Left/Top while width/height are explicitly set,
@@ -179,8 +179,8 @@ namespace PhotoPresenter
                 _image2.Height = h;
             }
 
-            canvas.SizeChanged += (s, e) => ApplyMasks();
-            ApplyMasks();
+            canvas.SizeChanged += (s, e) => FitImagesToCanvas();
+            FitImagesToCanvas();
 
 
             // Clock overlay
